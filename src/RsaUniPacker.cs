@@ -393,11 +393,11 @@ namespace InstUniPacker
                     var resultList = new List<byte>();
                     var bytesread = 1 << 15;
 
-                    while (bytesread == (1 << 15))
+                    while (bytesread > 0)
                     {
                         var temp = new byte[1 << 15];
                         bytesread = brDecrypt.Read(temp, 0, 1 << 15);
-                        resultList.AddRange(temp);
+                        resultList.AddRange(temp.Take(bytesread));
                     }
 
                     resultPacker.DecriptionResult = RsaUniPacker.ByteArrayToString(resultList.ToArray());

@@ -67,6 +67,21 @@ namespace InstUniPacker.Tests
         }
 
         [Fact]
+        public void BytesComeBackFromDecryptData2()
+        {
+            var packer = new RsaUniPacker(RsaUniPackerTests.KeysPair()[0]);
+            var bytes = new byte[100002];
+            new Random(5).NextBytes(bytes);
+
+            var result = packer.DecryptData2(packer.EncryptData(bytes)).DecriptionResult;
+
+            Assert.Equal(bytes.Length / 2, result.Length);
+            var back = new byte[bytes.Length];
+            Buffer.BlockCopy(result.ToCharArray(), 0, back, 0, back.Length);
+            Assert.Equal(bytes, back);
+        }
+
+        [Fact]
         public void PackageNotForUsIsRefused()
         {
             var package = new RsaUniPacker(RsaUniPackerTests.KeysPair()[0], new[] { RsaUniPackerTests.KeysPair()[1] })
