@@ -407,11 +407,14 @@ namespace InstUniPacker
                     var srDecrypt = new StreamReader(csDecrypt);
                     resultPacker.DecriptionResult = srDecrypt.ReadToEnd();
                 }
+
+                RsaUniPacker.SequentalErrors = 0;
             }
             catch (Exception e)
             {
                 resultPacker.IsErrorDecryption = true;
                 resultPacker.DecytionException = e;
+                RsaUniPacker.SequentalErrors++;
             }
             finally
             {

@@ -119,6 +119,21 @@ namespace InstUniPacker.Tests
         }
 
         [Fact]
+        public void SequentalErrorsCountsFailuresInARow()
+        {
+            var packer = new RsaUniPacker(RsaUniPackerTests.KeysPair()[0]);
+            var package = packer.EncryptData("text");
+
+            packer.DecryptData(package);
+            packer.DecryptData(new byte[100]);
+            Assert.Equal(1, RsaUniPacker.SequentalErrors);
+            packer.DecryptData(new byte[100]);
+            Assert.Equal(2, RsaUniPacker.SequentalErrors);
+            packer.DecryptData(package);
+            Assert.Equal(0, RsaUniPacker.SequentalErrors);
+        }
+
+        [Fact]
         public void ResultToStringGivesTextOrTypeName()
         {
             var packer = new RsaUniPacker(RsaUniPackerTests.KeysPair()[0]);
