@@ -1,6 +1,7 @@
 namespace InstUniPacker.Tests
 {
     using System;
+    using System.Security.Cryptography;
     using System.Text;
     using Xunit;
 
@@ -151,7 +152,7 @@ namespace InstUniPacker.Tests
                 .Split(new[] { Environment.NewLine + Environment.NewLine }, StringSplitOptions.None);
         }
 
-        private static System.Security.Cryptography.RSACryptoServiceProvider Provider(string xmlKey)
+        private static RSACryptoServiceProvider Provider(string xmlKey)
         {
             var rsa = RsaUniPacker.GenRSAProvider(RsaUniPacker.KEY_SIZE_INT);
             rsa.FromXmlString(xmlKey);
