@@ -77,11 +77,11 @@ namespace InstUniPacker
             this._rsaOutOthers = new List<RSACryptoServiceProvider>();
             if (otherKeyPairs != null)
             {
-                foreach (var rsaOthers in otherKeyPairs)
+                foreach (var otherKeyPair in otherKeyPairs)
                 {
-                    var popRsa = RsaUniPacker.GenRSAProvider(RsaUniPacker.KEY_SIZE_INT);
-                    popRsa.FromXmlString(rsaOthers);
-                    this._rsaOutOthers.Add(popRsa);
+                    var otherRsa = RsaUniPacker.GenRSAProvider(RsaUniPacker.KEY_SIZE_INT);
+                    otherRsa.FromXmlString(otherKeyPair);
+                    this._rsaOutOthers.Add(otherRsa);
                 }
             }
         }
@@ -116,9 +116,9 @@ namespace InstUniPacker
 
             if (this._rsaOutOthers == null) return;
 
-            foreach (var popRsa in this._rsaOutOthers)
+            foreach (var otherRsa in this._rsaOutOthers)
             {
-                popRsa.Clear();
+                otherRsa.Clear();
             }
         }
 
@@ -189,11 +189,11 @@ namespace InstUniPacker
 
             resultList.AddRange(BitConverter.GetBytes(this._rsaOutOthers.Count));
 
-            foreach (var popRsa in this._rsaOutOthers)
+            foreach (var otherRsa in this._rsaOutOthers)
             {
-                resultList.AddRange(popRsa.Encrypt(this._assertString, true));
-                resultList.AddRange(popRsa.Encrypt(rijAlg.IV, true));
-                resultList.AddRange(popRsa.Encrypt(rijAlg.Key, true));
+                resultList.AddRange(otherRsa.Encrypt(this._assertString, true));
+                resultList.AddRange(otherRsa.Encrypt(rijAlg.IV, true));
+                resultList.AddRange(otherRsa.Encrypt(rijAlg.Key, true));
             }
 
             if (this._rsaOutWorkValidate != null)
@@ -321,9 +321,9 @@ namespace InstUniPacker
                     // этот ключ не нам предложен
                     // посмотрим что другие ключики скажут
                     inputList.RemoveRange(0, 512);
-                    var numoops = BitConverter.ToInt32(inputList.Take(4).ToArray(), 0);
+                    var otherKeysCount = BitConverter.ToInt32(inputList.Take(4).ToArray(), 0);
                     inputList.RemoveRange(0, 4);
-                    for (var i = 0; i < numoops; i++)
+                    for (var i = 0; i < otherKeysCount; i++)
                     {
                         if (assertionGood)
                         {
