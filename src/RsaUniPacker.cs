@@ -35,7 +35,6 @@ namespace InstUniPacker
 
         /// <summary>
         ///     Инициализируется мастер ключами. Если мастер ключей нет - будет нулевая подпись!
-        ///     Если мастер ключей нет - будет нулевая подпись!
         /// </summary>
         public RsaUniPacker(string masterRSAKeys)
         {
@@ -100,7 +99,7 @@ namespace InstUniPacker
             new RSACryptoServiceProvider(keysize);
 
         /// <summary>
-        /// Деструктор objectа
+        /// Деструктор объекта
         /// </summary>
         ~RsaUniPacker()
         {
@@ -422,7 +421,7 @@ namespace InstUniPacker
                 inputList.Clear();
             }
 
-             return resultPacker;
+            return resultPacker;
         }
 
         private static string ByteArrayToString(byte[] toStr)
@@ -515,7 +514,7 @@ namespace InstUniPacker
         /// <returns> The System.Boolean. </returns>
         private bool _IsNotTheSameValueByte(byte input, int index)
         {
-            return this._assertString[index] == input ? false : true;
+            return this._assertString[index] != input;
         }
     }
 
